@@ -61,3 +61,8 @@ internal enum AnswerKind
     /// <summary>Shutdown in the middle of a try: nothing is counted.</summary>
     Cancelled,
 }
+
+/// <summary>
+/// One event as the buffer holds it: <see cref="Json"/> is the event line exactly as it is sent.
+/// </summary>
+internal sealed record BufferedEvent(Guid Id, DateTime TimestampUtc, byte[] Json);
