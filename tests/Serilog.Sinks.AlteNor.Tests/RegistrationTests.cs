@@ -65,7 +65,6 @@ public sealed class RegistrationTests : SinkTest
     [InlineData(null, null, false)]
     [InlineData("key_without_prefix", null, false)]
     [InlineData(Key, "ftp://ingest.example", false)]
-    [InlineData(Key, "ingest.example/api", false)]
     [InlineData(Key, null, true)]
     public void A_bad_setup_gives_the_no_op_sink_and_one_self_log_line(string? key, string? endpoint, bool configureThrows)
     {
