@@ -1,6 +1,7 @@
 // A local stand-in for the hosted AlteNor ingest service, so that the sink can be tried on this
-// machine. It is not the hosted service: it does the checks of shared/INGEST.md for real, keeps the
-// event ids it has taken in memory, and prints one line per event it takes.
+// machine. It is not the hosted service: it follows what src/Internal/BatchSender.cs and Shipper.cs
+// send and expect, does the service's checks for real, keeps the event ids it has taken in memory,
+// and prints one line per event it takes.
 //
 // Settings (command line --Name value, or environment variables):
 //   Url                  where it listens, loopback only     (default http://127.0.0.1:5080)
