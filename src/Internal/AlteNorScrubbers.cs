@@ -23,10 +23,10 @@ internal static class AlteNorScrubbers
         @"\b\d([ -]?\d){12,18}\b", Options));
 
     // name=value, name: value and JSON "name":"value"; a quoted value is replaced inside its quotes,
-    // and "Bearer" in front of a value is taken with it.
+    // and the scheme "Bearer" or "Basic" in front of a value is taken with it.
     private static readonly Lazy<Regex> Secret = new(() => new Regex(
         @"(?<name>(password|pwd|secret|token|api[ _-]?key|authorization|bearer)\b""?\s*[:=]\s*)" +
-        @"(?<value>""([^""\\]|\\.)*""|'[^']*'|(bearer\s+)?[^\s""',;&]+)", Options));
+        @"(?<value>""([^""\\]|\\.)*""|'[^']*'|((bearer|basic)\s+)?[^\s""',;&]+)", Options));
 
     private static int s_warmUpStarted;
 

@@ -225,6 +225,7 @@ internal sealed class AlteNorSink : ILogEventSink, IDisposable, IAsyncDisposable
 		if (hook is null) return evt;
 
 		var originalTimestamp = evt.TimestampUtc;
+		var originalId = evt.Id;
 		AlteNorEvent? result;
 		try
 		{
@@ -236,8 +237,10 @@ internal sealed class AlteNorSink : ILogEventSink, IDisposable, IAsyncDisposable
 			return null;
 		}
 
-		// Returning a new instance without filling this in would send year 0001.
+		// Returning a new instance without filling these in would send year 0001, and an empty id that
+		// the service counts as a duplicate of the first such event.
 		if (result is not null && result.TimestampUtc == default) result.TimestampUtc = originalTimestamp;
+		if (result is not null && result.Id == Guid.Empty) result.Id = originalId;
 		return result;
 	}
 

@@ -184,7 +184,8 @@ internal sealed class FileEventBuffer : IEventBuffer
         {
             var bytes = new byte[stream.Length];
             stream.ReadExactly(bytes);
-            return new FileLease(path, stream, bytes, (now - _retention).UtcDateTime);
+            // In ticks, as in MemoryEventBuffer, so that a retention longer than the calendar keeps everything.
+            return new FileLease(path, stream, bytes, new DateTime(Math.Max(0, now.UtcTicks - _retention.Ticks), DateTimeKind.Utc));
         }
         catch (Exception)
         {

@@ -57,7 +57,8 @@ internal sealed class MemoryEventBuffer(long sizeLimitBytes, TimeSpan retention)
     {
         using (_sync.EnterScope())
         {
-            var oldest = (now - retention).UtcDateTime;
+            // In ticks, so that a retention longer than the calendar goes back to its start and not past it.
+            var oldest = new DateTime(Math.Max(0, now.UtcTicks - retention.Ticks), DateTimeKind.Utc);
             RemoveWhere(e => e.TimestampUtc < oldest);
         }
     }

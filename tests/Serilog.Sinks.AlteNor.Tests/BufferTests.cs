@@ -33,6 +33,16 @@ public sealed class BufferTests : SinkTest
 
         Assert.Empty(Handler.Requests);
         Assert.Empty(BufferFiles);
+
+        // A retention longer than the calendar keeps everything, on disk and in memory alike.
+        foreach (var durable in new[] { true, false })
+        {
+            var (keeping, keepingLog) = CreateSink(o => (o.RetentionPeriod, o.Durable) = (TimeSpan.MaxValue, durable));
+            keepingLog.Error("Kept");
+            await keeping.PumpAsync();
+            keeping.Dispose();
+        }
+        Assert.Equal(["Kept", "Kept"], Handler.Messages);
     }
 
     [Fact]

@@ -49,6 +49,7 @@ public sealed class PipelineTests : SinkTest
     [Theory]
     [InlineData("password=hunter2", "password=[redacted]")]
     [InlineData("Authorization: Bearer abc.def", "Authorization: [redacted]")]
+    [InlineData("Authorization: Basic dXNlcjpwYXNz", "Authorization: [redacted]")]
     [InlineData("{\"apiKey\":\"k \\\"1\", \"user\":\"u\"}", "{\"apiKey\":\"[redacted]\", \"user\":\"u\"}")]
     [InlineData("url?access_token=xyz&page=2", "url?access_token=[redacted]&page=2")]
     [InlineData("tokenizer=kept, 12345678901234 kept", "tokenizer=kept, 12345678901234 kept")]
@@ -68,6 +69,7 @@ public sealed class PipelineTests : SinkTest
                    seen.Add(evt.Message);
                    if (evt.Message.StartsWith("Drop")) return null!;
                    if (evt.Message.StartsWith("Throw")) throw new InvalidOperationException("hook failed");
+                   if (evt.Message.StartsWith("New")) return new AlteNorEvent { Message = evt.Message };
                    evt.Message += " (changed)";
                    return evt;
                }))
@@ -75,10 +77,14 @@ public sealed class PipelineTests : SinkTest
             log.Error("Keep for a@b.io");
             log.Error("Drop");
             log.Error("Throw");
+            log.Error("New one");
+            log.Error("New two");
         }
 
         Assert.Equal("Keep for [redacted]", seen[0]);
-        Assert.Equal(["Keep for [redacted] (changed)"], Handler.Messages);
+        Assert.Equal(["Keep for [redacted] (changed)", "New one", "New two"], Handler.Messages);
+        // A new instance keeps the event's own id, so the service does not take it for a duplicate.
+        Assert.Equal(3, Handler.Events.Select(e => e.GetProperty("id").GetGuid()).Where(id => id != Guid.Empty).Distinct().Count());
         Assert.Contains("BeforeSend threw and the event was dropped: System.InvalidOperationException: hook failed", SelfLogText);
     }
 
