@@ -251,8 +251,8 @@ internal sealed class AlteNorSink : ILogEventSink, IDisposable, IAsyncDisposable
 	}
 
 	/// <summary>
-	/// A closing count event at the end of a window. It carries the original event
-	/// id.
+	/// A closing count event at the end of a window. It carries a fresh id, since the
+	/// service counts a repeated id as a duplicate.
 	/// </summary>
 	private void WriteCountRecord(AlteNorEvent record, DateTimeOffset now)
 	{
