@@ -19,15 +19,15 @@ namespace Serilog.Sinks.AlteNor.Internal;
 /// <para>
 /// When the first event cannot be written, or a write fails later, the
 /// buffer moves to memory and is probed again every
-/// <see cref="SinkOptions.FallbackRetryInterval"/>; when a probe is
+/// <see cref="SinkSettings.ScanInterval"/>; when a probe is
 /// written and the folder works again, what has been gathered in memory
 /// is put into it. The first writing failure is logged once, the returns
 /// once again.
 /// </para>
 /// <para>
 /// Still invisible. When the process ends while events were gathered in
-/// memory or the folder has not worked, they are lost as before; "Test
-/// server event" and the "failed" counter say so.
+/// memory or the folder has not worked, they are lost as before; the
+/// self-log line written at the move to memory says so.
 /// </para>
 /// </remarks>
 internal sealed class FallbackEventBuffer : IEventBuffer
