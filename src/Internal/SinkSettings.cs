@@ -2,9 +2,6 @@ using System.Net.Http;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
-using CollectionsEnumerable = System.Linq.Enumerable;
-using Serilog.Sinks.AlteNor;
-
 namespace Serilog.Sinks.AlteNor.Internal;
 
 /// <summary>
@@ -41,7 +38,7 @@ internal sealed class SinkSettings
         EventsUri = eventsUri;
         Context = context;
         Scrubbers = scrubbers;
-        UserAgent = "Serilog.Sinks.AlteNor/" + (context.Sdk?.Version ?? "0.0.0");
+        UserAgent = SdkName + "/" + (context.Sdk?.Version ?? "0.0.0");
     }
 
     public string IngestKey { get; }
@@ -99,7 +96,7 @@ internal sealed class SinkSettings
         var endpoint = (options.Endpoint ?? "").Trim();
         if (endpoint.Length == 0)
         {
-            endpoint = "https://ingest.example";
+            endpoint = AlteNorSinkOptions.DefaultEndpoint;
         }
         if (!Uri.TryCreate(endpoint, UriKind.Absolute, out var endpointUri)
             || (endpointUri.Scheme != Uri.UriSchemeHttps && endpointUri.Scheme != Uri.UriSchemeHttp)
@@ -141,8 +138,7 @@ internal sealed class SinkSettings
         };
 
         var defaults = new AlteNorSinkOptions();
-        return new SinkSettings(key, eventsUri, context,
-            CollectionsEnumerable.ToArray(CollectionsEnumerable.Where<IAlteNorScrubber?>(options.Scrubbers, s => s is not null)!))
+        return new SinkSettings(key, eventsUri, context, options.Scrubbers.Where(s => s is not null).ToArray())
         {
             IncludeProperties = options.IncludeProperties,
             Durable = options.Durable,
@@ -177,7 +173,7 @@ internal static class AppDefaults
         {
             // Falls back to the process file name when there is no entry assembly, as under some
             // hosts.
-            return System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name
+            return Assembly.GetEntryAssembly()?.GetName().Name
                    ?? Path.GetFileNameWithoutExtension(Environment.ProcessPath);
         }
         catch (Exception)
@@ -190,13 +186,13 @@ internal static class AppDefaults
     {
         try
         {
-            var assembly = System.Reflection.Assembly.GetEntryAssembly();
+            var assembly = Assembly.GetEntryAssembly();
             if (assembly is null)
             {
                 return null;
             }
             var informational = assembly
-                .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+                .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
             // The informational version, without build metadata, wins over the assembly version.
             return CleanVersion(informational) ?? assembly.GetName().Version?.ToString();
         }
@@ -233,17 +229,17 @@ internal static class AppDefaults
         {
             return null;
         }
-        var sign = informationalVersion.IndexOf('+');
-        var dash = sign < 0 ? informationalVersion.Length : sign;
+        var plus = informationalVersion.IndexOf('+');
+        var end = plus < 0 ? informationalVersion.Length : plus;
         // Everything before the first '+' is kept, e.g. "1.2.3+abc" gives "1.2.3"; a string
         // starting with '+' gives null.
-        var number = informationalVersion[..dash].Trim();
+        var number = informationalVersion[..end].Trim();
         return number.Length == 0 ? null : number;
     }
 
     private static string? NullIfEmpty(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
     public static string SinkVersion { get; } = CleanVersion(typeof(AppDefaults).Assembly
-        .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion)
+        .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion)
         ?? (typeof(AppDefaults).Assembly.GetName().Version?.ToString(3) ?? "0.0.0");
 }
