@@ -81,7 +81,7 @@ internal sealed class AlteNorSink : ILogEventSink, IDisposable, IAsyncDisposable
 		{
 			SafeSelfLog.WriteLine(
 				"AlteNor: no buffer folder can be written ({0}). Events are kept in memory only and are lost when the process ends.",
-				failure!, (string?)null);
+				failure);
 			return new MemoryEventBuffer(settings.BufferSizeLimitBytes, settings.RetentionPeriod);
 		}
 
@@ -154,9 +154,7 @@ internal sealed class AlteNorSink : ILogEventSink, IDisposable, IAsyncDisposable
 			if (converted is null) return;
 			// Limits are applied after BeforeSend, so whatever the hook adds is bounded too.
 			ContractLimits.Apply(converted);
-			var bufferedBytes = AlteNorJson.Serialize(converted);
-
-			var event_ = new BufferedEvent(converted.Id, converted.TimestampUtc, bufferedBytes);
+			var item = new BufferedEvent(converted.Id, converted.TimestampUtc, AlteNorJson.Serialize(converted));
 
 			lock (_gate)
 			{
@@ -175,7 +173,7 @@ internal sealed class AlteNorSink : ILogEventSink, IDisposable, IAsyncDisposable
 					return;
 				}
 
-				_buffer.Append(event_, now);
+				_buffer.Append(item, now);
 				// The window opens only once the event is buffered, so later repeats are counted
 				// against an event that will be sent.
 				_collapser.Start(draft.RepeatKey, now, converted);

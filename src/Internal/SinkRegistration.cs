@@ -8,8 +8,6 @@ namespace Serilog.Sinks.AlteNor.Internal;
 /// </summary>
 internal sealed class NoOpSink : ILogEventSink
 {
-	public NoOpSink() { }
-
 	public static readonly NoOpSink Instance = new();
 
 	public void Emit(Serilog.Events.LogEvent logEvent) { }

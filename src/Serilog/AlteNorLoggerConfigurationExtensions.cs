@@ -1,5 +1,4 @@
 using System;
-using Serilog;
 using Serilog.Configuration;
 using Serilog.Events;
 using Serilog.Sinks.AlteNor;
