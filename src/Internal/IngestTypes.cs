@@ -1,6 +1,3 @@
-using System.Buffers;
-using Serilog.Events;
-
 namespace Serilog.Sinks.AlteNor.Internal;
 
 sealed class SdkInfo
